@@ -179,12 +179,12 @@ namespace PoVTreePlanner
                 foreach (KeyValuePair<string, Node> entry in nodes)
                 {
                     Node node = entry.Value;
-                    if (node == null || node.Broken || effectiveTaken.Contains(entry.Key) || node.Size == NodeSize.None) continue;
+                    if (node == null || node.Broken || effectiveTaken.Contains(entry.Key) || node.Size == NodeSize.Root) continue;
                     if (window.CraftMode)
                     {
                         CraftTree.CNode bake;
-                        if (!CraftTree.Nodes.TryGetValue(entry.Key, out bake) || bake.Entry || bake.Size == NodeSize.None ||
-                            bake.Prof == "road3" && bake.Size != NodeSize.Exit && bake.Size != NodeSize.Keystone ||
+                        if (!CraftTree.Nodes.TryGetValue(entry.Key, out bake) || bake.Entry || bake.Size == NodeSize.Root ||
+                            bake.Prof == "road3" && bake.Size != NodeSize.Travel && bake.Size != NodeSize.Mastery ||
                             !(bool)CraftSeen.Invoke(window, new object[] { bake }))
                             continue;
                         if (progress.Craft.MasteredAccess(entry.Key)) continue;
@@ -197,7 +197,7 @@ namespace PoVTreePlanner
                             continue;
                         // A node locked behind mastery unlocks that are neither taken nor pending
                         // is left out, and the failure message then points at the selection.
-                        if (node.Size != NodeSize.Ascendancy && node.MasteryUnlocks != null &&
+                        if (node.Size != NodeSize.Cross && node.MasteryUnlocks != null &&
                             !node.MasteryUnlocks.Any(effectiveTaken.Contains))
                         {
                             result.RestrictedPrerequisites = true;
@@ -207,7 +207,7 @@ namespace PoVTreePlanner
 
                     vertices.Add(entry.Key, new RouteVertex
                     {
-                        Id = entry.Key, Expand = node.Size != NodeSize.Ascendancy
+                        Id = entry.Key, Expand = node.Size != NodeSize.Cross
                     });
                     if (window.CanQueue(node))
                     {
@@ -351,7 +351,7 @@ namespace PoVTreePlanner
         // queue-with-choice method. A saved permanent choice cannot repeat on the same mastery.
         private static int ExistingTravelChoice(TreeWindow window, Node node)
         {
-            if (window.CraftMode || node.Size != NodeSize.Exit || node.Options == null) return -1;
+            if (window.CraftMode || node.Size != NodeSize.Travel || node.Options == null) return -1;
             object[] args = { node, -1 };
             if (!(bool)SessionTravelChoice.Invoke(window, args)) return -1;
             int index = (int)args[1];

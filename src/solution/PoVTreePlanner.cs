@@ -78,6 +78,7 @@ namespace PoVTreePlanner {
       }
       var harmony = new Harmony("dorvotix.povtreeplanner.catalogue");
       try {
+        VerifyUiContract();
         Patch(harmony, "BuildCanvas", Type.EmptyTypes, null, "Built");
         Patch(harmony, "Update", Type.EmptyTypes, "InputGuard");
         Patch(harmony, "Close", Type.EmptyTypes, null, "Closed");

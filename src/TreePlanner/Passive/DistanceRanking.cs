@@ -131,7 +131,7 @@ namespace PoVTreePlanner
                         CraftTree.CNode m;
                         if (!CraftTree.Nodes.TryGetValue(item.Key, out m)) free = false;
                         else if (m.Entry || m.Size == NodeSize.Root) { zero.Add(item.Key); free = false; }
-                        else if (free && ((m.Prof == "road3" && m.Size != NodeSize.Masterful && m.Size != NodeSize.Mastery)
+                        else if (free && ((m.Prof == "road3" && m.Size != NodeSize.Travel && m.Size != NodeSize.Mastery)
                             || !(bool)CraftSeen.Invoke(window, new object[] { m })
                             || craftOwner.MasteredAccess(item.Key))) free = false;
                     }
@@ -140,11 +140,11 @@ namespace PoVTreePlanner
                     {
                         if (!TreeAreas.Visible(n, owner)) { free = false; }
                         else if (Tree.IsGate(item.Key) && (freeGates || gatesTaken >= gateLimit || item.Key != selectedGate)) free = false;
-                        else if (n.MasteryUnlocks != null && n.Size != NodeSize.Keystone && !n.MasteryUnlocks.Any(already.Contains)) free = false;
+                        else if (n.MasteryUnlocks != null && n.Size != NodeSize.Cross && !n.MasteryUnlocks.Any(already.Contains)) free = false;
                     }
                     if (free)
                     {
-                        graph.Add(item.Key, new RouteVertex { Id = item.Key, Expand = n.Size != NodeSize.Keystone });
+                        graph.Add(item.Key, new RouteVertex { Id = item.Key, Expand = n.Size != NodeSize.Cross });
                         bool rooted = true;
                         bool eligible = craftMode ? CraftFrontier(item.Key) : MainFrontier(n, out rooted);
                         if (eligible)
@@ -251,7 +251,7 @@ namespace PoVTreePlanner
             }
             // Keystones ignore mastery unlocks; any other node behind a mastery needs one of its
             // unlocks taken or pending.
-            if (n.Size != NodeSize.Keystone && n.MasteryUnlocks != null && !n.MasteryUnlocks.Any(id => pending.Contains(id) || owner.IsAllocated(id))) return false;
+            if (n.Size != NodeSize.Cross && n.MasteryUnlocks != null && !n.MasteryUnlocks.Any(id => pending.Contains(id) || owner.IsAllocated(id))) return false;
             if (!freeAllocation && !freeGates && Tree.IsGate(n.Id) && gatesAfterPending >= gateLimit) return false;
             rooted = (bool)NeighbourTaken.Invoke(ownerWindow, new object[] { n });
             return freeAllocation || rooted || TreeAreas.FreeAllocatable(owner, n);
@@ -264,7 +264,7 @@ namespace PoVTreePlanner
             foreach (string neighbour in links)
             {
                 CraftTree.CNode n;
-                if (!CraftTree.Nodes.TryGetValue(neighbour, out n) || n.Size == NodeSize.Keystone) continue;
+                if (!CraftTree.Nodes.TryGetValue(neighbour, out n) || n.Size == NodeSize.Cross) continue;
                 bool held;
                 if (!craftHeldCache.TryGetValue(neighbour, out held))
                 {

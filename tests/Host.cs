@@ -23,6 +23,7 @@ namespace PoVTreePlanner.Tests
         private readonly TextWriter console = Console.Out;
         protected TreeWindow Window;
         protected Progress Me;
+        protected BaseUnityPlugin Loaded;
 
         protected Host()
         {
@@ -72,7 +73,7 @@ namespace PoVTreePlanner.Tests
             TreePaths.Chosen = new TreePaths.Def { Name = "Warrior", Gate = "gate" };
             TreePaths.All.Add(TreePaths.Chosen);
             Tree.Add(new Node { Id = "root", Size = NodeSize.Root, Title = "Start" });
-            Add("gate", NodeSize.Small, "Warrior's gate", Stat.Life, 5, "root");
+            Add("gate", NodeSize.Small, "Warrior's gate", Stat.Stamina, 5, "root");
             Add("a1", NodeSize.Small, "Toughness", Stat.Life, 5, "gate");
             Add("a2", NodeSize.Small, "Plating", Stat.Armor, 10, "a1");
             Add("iron", NodeSize.Notable, "Iron Skin", Stat.Armor, 25, "a2");
@@ -90,7 +91,7 @@ namespace PoVTreePlanner.Tests
             new GameObject("Player").AddComponent<Player>();
             Window = new GameObject("PoV").AddComponent<TreeWindow>();
             Window.Open(craft);
-            new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+            Loaded = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
             Frames.Run(2);
         }
 

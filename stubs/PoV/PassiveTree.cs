@@ -113,7 +113,8 @@ namespace PassiveTree
         public int GateLimit { get; set; } = 1;
         public int GatesTaken => Allocated.Count(Tree.IsGate);
 
-        public bool IsAllocated(string id) => Allocated.Contains(id);
+        // A node an affix grants counts as held.
+        public bool IsAllocated(string id) => Allocated.Contains(id) || FreeByAffix.Contains(id);
         public int ChoiceOf(string id) => Choices.TryGetValue(id, out int index) ? index : -1;
         public static bool TwoStep(Node node) => node.TwoStep;
 

@@ -98,6 +98,9 @@ namespace PoVTreePlanner.Tests
             Assert.Contains("+1 Heavy Hands (choice)", Rows);
             SelectRow("Heavy Hands");
             Assert.Equal("Choices", Label(Ui<UnityEngine.UI.Button>("route")));
+            Press("route");
+            Assert.Same(other, Window.Tooltip);
+            Assert.True(Window.TooltipPinned);
         }
 
         [Fact]

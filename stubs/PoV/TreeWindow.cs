@@ -224,6 +224,7 @@ namespace PassiveTree.UI
             return Progress.FreeAllocation || NeighbourTaken(node) || TreeAreas.FreeAllocatable(bound, node);
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Queue(Node node)
         {
             if (!CanQueue(node)) return;

@@ -54,6 +54,7 @@ namespace PoVTreePlanner.Tests
             CraftMasterySwitches.Switched.Clear();
             TreeWords.Texts.Clear();
             L.Texts.Clear();
+            L.Language = "English";
         }
 
         protected static Node Add(string id, NodeSize size, string title, Stat stat, float value, params string[] links)

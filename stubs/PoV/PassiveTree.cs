@@ -241,6 +241,8 @@ namespace PassiveTree
     {
         public static readonly Dictionary<string, string> Texts = new Dictionary<string, string>(StringComparer.Ordinal);
         public static string Id(string key, string fallback) => Texts.TryGetValue(key, out string text) ? text : fallback;
-        public static string CurrentLanguage() => Localization.instance.GetSelectedLanguage();
+        /// <summary>PoV's own language setting.</summary>
+        public static string Language { get; set; } = "English";
+        public static string CurrentLanguage() => Language;
     }
 }

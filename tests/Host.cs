@@ -59,7 +59,7 @@ namespace PoVTreePlanner.Tests
 
         protected static Node Add(string id, NodeSize size, string title, Stat stat, float value, params string[] links)
         {
-            var node = Tree.Add(new Node { Id = id, Size = size, Title = title, DisplayCategory = "Warrior", Pos = new Vector2(id.Length, title.Length) });
+            var node = Tree.Add(new Node { Id = id, Size = size, Title = title, DisplayCategory = "<b>Warrior</b>", Pos = new Vector2(id.Length, title.Length) });
             if (stat != Stat.None) node.Mods.Add(new Mod { Stat = stat, Value = value });
             foreach (string link in links) Tree.Link(id, link);
             return node;

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace PassiveTree
 {
-    public enum NodeSize { Root = 0, Small = 1, Notable = 2, Keystone = 3, Mastery = 4, Travel = 5, Cross = 6 }
+    public enum NodeSize { Root = 0, Small = 1, Notable = 2, Mastery = 4, Travel = 5, Cross = 6 }
 
     public enum Stat { None, Life, Stamina, Armor, Damage, CraftSpeed, ExtraYield, CheaperRecipes }
 

@@ -5,8 +5,8 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions { TopLeft, Top, Center, MidlineLeft, Midline }
-    public enum TextOverflowModes { Overflow, Ellipsis, Truncate }
+    public enum TextAlignmentOptions { TopLeft, Center, MidlineLeft }
+    public enum TextOverflowModes { Overflow, Ellipsis }
     public enum TextWrappingModes { NoWrap, Normal }
 
     public sealed class TMP_FontAsset : Object { }
@@ -28,7 +28,7 @@ namespace TMPro
 
     public sealed class TMP_InputField : Selectable
     {
-        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
+        public enum LineType { SingleLine }
         public sealed class OnChangeEvent : UnityEvent<string> { }
 
         private string value = "";

@@ -10,7 +10,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction> listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
         public void Invoke() { foreach (UnityAction call in listeners.ToArray()) call(); }
     }
 
@@ -33,7 +32,7 @@ namespace UnityEngine.UI
 
     public sealed class Image : Graphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum Type { Simple, Sliced }
         public Sprite sprite { get; set; }
         public Type type { get; set; }
     }
@@ -54,13 +53,13 @@ namespace UnityEngine.UI
 
     public sealed class ContentSizeFitter : Behaviour
     {
-        public enum FitMode { Unconstrained, MinSize, PreferredSize }
+        public enum FitMode { Unconstrained, PreferredSize }
         public FitMode verticalFit { get; set; }
     }
 
     public sealed class ScrollRect : Behaviour
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
+        public enum MovementType { Unrestricted, Clamped }
         public RectTransform viewport { get; set; }
         public RectTransform content { get; set; }
         public bool horizontal { get; set; } = true;

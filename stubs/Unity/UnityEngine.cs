@@ -96,7 +96,6 @@ namespace UnityEngine
         public Transform parent { get; private set; }
         public Vector3 localScale { get; set; } = Vector3.one;
         public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
 
         public void SetParent(Transform value, bool worldPositionStays = true)
         {
@@ -222,7 +221,7 @@ namespace UnityEngine
         public static float unscaledTime { get; internal set; }
     }
 
-    public enum KeyCode { None = 0, Return = 13, Escape = 27, Space = 32, Tab = 9 }
+    public enum KeyCode { None = 0, Escape = 27 }
 
     public static class Input
     {
@@ -230,10 +229,7 @@ namespace UnityEngine
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
     }
 
-    public static class Debug
-    {
-        public static void Log(object message) => Console.WriteLine(message);
-    }
+    public static class Debug { }
 
     public static class Mathf
     {
@@ -250,7 +246,6 @@ namespace UnityEngine
         public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
         public override bool Equals(object other) => other is Vector2 v && v == this;
         public override int GetHashCode() => (x, y).GetHashCode();
-        public override string ToString() => "(" + x + ", " + y + ")";
     }
 
     public struct Vector3

@@ -4,7 +4,7 @@ using UnityEngine;
 
 public sealed class MessageHud
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center = 2 }
 }
 
 public sealed class Player : MonoBehaviour

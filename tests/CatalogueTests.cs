@@ -59,12 +59,13 @@ namespace PoVTreePlanner.Tests
 
             Assert.Equal(7, Rows.Length);
             Assert.Equal("1 / 2", Text("pageText"));
-            Press(Ui<System.Collections.Generic.List<UnityEngine.UI.Button>>("filterButtons")[1]);
+            var filters = Ui<System.Collections.Generic.List<UnityEngine.UI.Button>>("filterButtons");
+            Press(filters[1]);
             Assert.Equal(new[] { "+25 Armor" }, Rows);
-            Press(Ui<System.Collections.Generic.List<UnityEngine.UI.Button>>("filterButtons")[2]);
+            Press(filters[2]);
             Assert.Equal(2, Rows.Length);
             Assert.All(Rows, r => Assert.EndsWith("(choice)", r));
-            Press(Ui<System.Collections.Generic.List<UnityEngine.UI.Button>>("filterButtons")[0]);
+            Press(filters[0]);
             Ui<TMPro.TMP_InputField>("search").text = "b2";
             Frames.Run();
             Assert.Equal(new[] { "+3 Damage" }, Rows);

@@ -54,6 +54,12 @@ namespace PoVTreePlanner.Tests
             SelectRow("+1 Extra Yield");
             Assert.Equal("Master Smith", Text("detailTitle"));
             Assert.Equal("Smithing · Master Smith\nc2", Text("detailLocation"));
+
+            Me.Craft = null;
+            Window.Refresh();
+            Frames.Run(30);
+            Assert.Empty(Rows);
+            Assert.DoesNotContain("could not be read", Log);
         }
 
         [Fact]

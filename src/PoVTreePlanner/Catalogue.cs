@@ -61,7 +61,7 @@ namespace PoVTreePlanner
         public static bool Held(TreeWindow window, PassiveTree.Node node)
         {
             PassiveTree.Progress p = PassiveTree.Progress.Current;
-            return p != null && (window.CraftMode ? p.Craft.Taken.Contains(node.Id) : p.IsAllocated(node.Id));
+            return p != null && (window.CraftMode ? p.Craft != null && p.Craft.Taken.Contains(node.Id) : p.IsAllocated(node.Id));
         }
 
         public static void Append(TreeWindow window, PassiveTree.Node node, Dictionary<string, EffectGroup> groups)
@@ -72,7 +72,7 @@ namespace PoVTreePlanner
                 if (!PassiveTree.CraftTree.Nodes.TryGetValue(node.Id, out PassiveTree.CraftTree.CNode c) || c.Entry) return;
             }
             PassiveTree.Progress p = PassiveTree.Progress.Current;
-            if (p == null) return;
+            if (p == null || window.CraftMode && p.Craft == null) return;
             bool held = Held(window, node);
             bool pending = window.IsPending(node.Id);
             string category = window.CraftMode
@@ -117,7 +117,7 @@ namespace PoVTreePlanner
             string location = string.IsNullOrWhiteSpace(category) ? title : category + " · " + title;
             if (!suppressed && ((node.Mods != null && node.Mods.Count > 0) || (!node.IsMastery && !string.IsNullOrWhiteSpace(node.Extra))))
                 AddTarget(groups, title, node.Description, category, node, -1, true, location).Granted = free;
-            if (accountMute || !node.IsMastery || node.Options == null) return;
+            if (suppressed || !node.IsMastery || node.Options == null) return;
             int chosen = window.CraftMode ? p.Craft.ChoiceOf(node.Id) : p.ChoiceOf(node.Id);
             if (chosen < 0 || chosen >= node.Options.Count) return;
             PassiveTree.NodeOption option = node.Options[chosen];

@@ -166,7 +166,7 @@ namespace PoVTreePlanner
                 List<string> queueable = new List<string>();
                 HashSet<string> firstStep = new HashSet<string>(StringComparer.Ordinal);
                 HashSet<string> effectiveTaken = new HashSet<string>(
-                    (IEnumerable<string>)(window.CraftMode ? progress.Craft.Taken : progress.Allocated),
+                    window.CraftMode ? progress.Craft.Taken : progress.Allocated,
                     StringComparer.Ordinal);
                 effectiveTaken.UnionWith(pending);
                 string openGate = window.CraftMode ? null : TreePaths.GateOf(TreePaths.Chosen);
@@ -280,7 +280,7 @@ namespace PoVTreePlanner
                 PendingChoices = new Dictionary<string, int>(
                     (Dictionary<string, int>)PendingChoice.GetValue(window), StringComparer.Ordinal),
                 Held = new HashSet<string>(
-                    (IEnumerable<string>)(window.CraftMode ? p.Craft.Taken : p.Allocated),
+                    window.CraftMode ? p.Craft.Taken : p.Allocated,
                     StringComparer.Ordinal),
                 MainChoices = window.CraftMode ? null : new Dictionary<string, int>(
                     p.Choices, StringComparer.Ordinal),
@@ -318,7 +318,7 @@ namespace PoVTreePlanner
                 !s.Pending.SequenceEqual((IEnumerable<string>)PendingAdd.GetValue(window)) ||
                 !SameMap(s.PendingChoices,
                          (Dictionary<string, int>)PendingChoice.GetValue(window)) ||
-                !s.Held.SetEquals((IEnumerable<string>)(window.CraftMode ? p.Craft.Taken : p.Allocated)) ||
+                !s.Held.SetEquals(window.CraftMode ? p.Craft.Taken : p.Allocated) ||
                 (window.CraftMode ? !SameMap(s.CraftChoices, p.Craft.Choice) :
                                     !SameMap(s.MainChoices, p.Choices)))
                 return false;

@@ -241,13 +241,13 @@ namespace PoVTreePlanner
             if (owner.IsAllocated(n.Id) || pending.Contains(n.Id) || (freeGates && Tree.IsGate(n.Id)) || chosenPath == null) return false;
             if (gatesTaken == 0 && freeGates)
             {
-                bool chosenGate = false, blocked = false;
+                bool otherGate = false, blocked = false;
                 foreach (string link in n.Links)
                 {
-                    if (Tree.IsGate(link) && link != selectedGate && !jewelGates.Contains(link)) chosenGate = true;
+                    if (Tree.IsGate(link) && link != selectedGate && !jewelGates.Contains(link)) otherGate = true;
                     if (pending.Contains(link) || (held.Contains(link) && link != "root")) blocked = true;
                 }
-                if (chosenGate && !blocked && !n.Links.Contains(selectedGate)) return false;
+                if (otherGate && !blocked && !n.Links.Contains(selectedGate)) return false;
             }
             // Keystones ignore mastery unlocks; any other node behind a mastery needs one of its
             // unlocks taken or pending.

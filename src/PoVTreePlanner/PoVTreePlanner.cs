@@ -246,13 +246,13 @@ namespace PoVTreePlanner {
       if (queue.Count == 0) return false;
       string node = queue.Dequeue();
       if (!graph[node].Expand) return true;
-      int children = rooted[node] + 1;
+      int nextDistance = rooted[node] + 1;
       foreach (var next in graph[node].Next) {
         if (!graph.ContainsKey(next) || rooted.ContainsKey(next)) continue;
-        rooted.Add(next, children);
+        rooted.Add(next, nextDistance);
         int old;
-        if (!Distances.TryGetValue(next, out old) || old > children)
-          Distances[next] = children;
+        if (!Distances.TryGetValue(next, out old) || old > nextDistance)
+          Distances[next] = nextDistance;
         queue.Enqueue(next);
       }
       return true;

@@ -182,10 +182,10 @@ namespace PoVTreePlanner
                     if (node == null || node.Broken || effectiveTaken.Contains(entry.Key) || node.Size == NodeSize.Root) continue;
                     if (window.CraftMode)
                     {
-                        CraftTree.CNode bake;
-                        if (!CraftTree.Nodes.TryGetValue(entry.Key, out bake) || bake.Entry || bake.Size == NodeSize.Root ||
-                            bake.Prof == "road3" && bake.Size != NodeSize.Travel && bake.Size != NodeSize.Mastery ||
-                            !(bool)CraftSeen.Invoke(window, new object[] { bake }))
+                        CraftTree.CNode craftNode;
+                        if (!CraftTree.Nodes.TryGetValue(entry.Key, out craftNode) || craftNode.Entry || craftNode.Size == NodeSize.Root ||
+                            craftNode.Prof == "road3" && craftNode.Size != NodeSize.Travel && craftNode.Size != NodeSize.Mastery ||
+                            !(bool)CraftSeen.Invoke(window, new object[] { craftNode }))
                             continue;
                         if (progress.Craft.MasteredAccess(entry.Key)) continue;
                     }
@@ -235,9 +235,9 @@ namespace PoVTreePlanner
                         vertex.Next.AddRange(Tree.Around(nodes[vertex.Id]).Where(vertices.ContainsKey));
 
                 RouteSearchResult search = RoutePolicy.FindEligible(vertices, queueable, firstStep,
-                    target.Id, id => { Node edge = nodes[id]; return (!window.CraftMode || !edge.IsMastery ||
-                        Progress.TwoStep(edge) || progress.Craft.FirstFree(edge, edge.Id) >= 0) &&
-                        (!NeedsNativeChoice(window, edge) || HasAvailableNativeChoice(window, edge)); });
+                    target.Id, id => { Node node = nodes[id]; return (!window.CraftMode || !node.IsMastery ||
+                        Progress.TwoStep(node) || progress.Craft.FirstFree(node, node.Id) >= 0) &&
+                        (!NeedsNativeChoice(window, node) || HasAvailableNativeChoice(window, node)); });
                 if (!search.Found)
                 {
                     string reason = result.RestrictedPrerequisites

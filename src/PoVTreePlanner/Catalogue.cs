@@ -6,7 +6,6 @@ using HarmonyLib;
 using UnityEngine;
 using PassiveTree.UI;
 using UnityEngine.UI;
-using Flag = PassiveTree.Stat;
 
 namespace PoVTreePlanner
 {
@@ -162,7 +161,7 @@ namespace PoVTreePlanner
                     lines.Add(PassiveTree.StatText.DescribeAll(option.Mods));
                 return string.Join("\n", lines.Distinct(StringComparer.Ordinal));
             }
-            Flag flag = default;
+            PassiveTree.Stat flag = default;
             if (!string.IsNullOrWhiteSpace(option.Told)) lines.Add(option.Told);
             else if (PassiveTree.CraftMasteries.TryFlag(option, ref flag))
                 lines.Add(PassiveTree.StatText.Describe(flag, 1f));

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Security.Cryptography;
 using UnityEngine;
 
 namespace PoVTreePlanner
@@ -23,7 +22,7 @@ namespace PoVTreePlanner
 
     internal static class Compatibility
     {
-        internal const string VerifiedHash = "E72B03AD5896B484560D4DE3ADD0EEA307E1566D1F274A8847B38F22D8869F03";
+        internal const string VerifiedHash = Plugin.VerifiedPoV;
 
         internal static CompatibilityReport Inspect(string assemblyPath)
         {
@@ -38,9 +37,7 @@ namespace PoVTreePlanner
                     loadedPathReason = "The supplied path is not the loaded PoV assembly; its hash was not used.";
                 }
                 else
-                    using (FileStream stream = File.OpenRead(assemblyPath))
-                    using (SHA256 sha = SHA256.Create())
-                        hash = BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "");
+                    hash = Plugin.Hash(assemblyPath);
             }
             catch (Exception error)
             {

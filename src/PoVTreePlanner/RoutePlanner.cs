@@ -235,9 +235,7 @@ namespace PoVTreePlanner
                         vertex.Next.AddRange(Tree.Around(nodes[vertex.Id]).Where(vertices.ContainsKey));
 
                 RouteSearchResult search = RoutePolicy.FindEligible(vertices, queueable, firstStep,
-                    target.Id, id => { Node node = nodes[id]; return (!window.CraftMode || !node.IsMastery ||
-                        Progress.TwoStep(node) || progress.Craft.FirstFree(node, node.Id) >= 0) &&
-                        (!NeedsNativeChoice(window, node) || HasAvailableNativeChoice(window, node)); });
+                    target.Id, id => DistanceNodeUsable(window, nodes[id]));
                 if (!search.Found)
                 {
                     string reason = result.RestrictedPrerequisites
